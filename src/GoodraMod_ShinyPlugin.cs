@@ -126,9 +126,9 @@ namespace GoodraMod_Shiny
                     return;
                 }
 
-                ModelLocator component = bodyPrefab.GetComponent<ModelLocator>();
+                ModelLocator modelLocator = bodyPrefab.GetComponent<ModelLocator>();
 
-                if (!component)
+                if (!modelLocator)
                 {
                     InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\" because it doesn't have \"{nameof(ModelLocator)}\" component");
                     return;
@@ -136,7 +136,7 @@ namespace GoodraMod_Shiny
 
                 // A body whose ModelLocator has no modelTransform throws here rather than being
                 // caught by the checks, and lands in the general catch.
-                GameObject model = component.modelTransform.gameObject;
+                GameObject model = modelLocator.modelTransform.gameObject;
                 ModelSkinController skinController = model ? model.GetComponent<ModelSkinController>() : null;
 
                 if (!skinController)
@@ -240,15 +240,15 @@ namespace GoodraMod_Shiny
                     return;
                 }
 
-                ModelLocator component = bodyPrefab.GetComponent<ModelLocator>();
+                ModelLocator modelLocator = bodyPrefab.GetComponent<ModelLocator>();
 
-                if (!component)
+                if (!modelLocator)
                 {
                     InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\" because it doesn't have \"{nameof(ModelLocator)}\" component");
                     return;
                 }
 
-                GameObject model = component.modelTransform.gameObject;
+                GameObject model = modelLocator.modelTransform.gameObject;
                 ModelSkinController skinController = model ? model.GetComponent<ModelSkinController>() : null;
 
                 if (!skinController)
